@@ -283,9 +283,9 @@ namespace cv_raport
             try { dtd = Convert.ToDateTime(data_stop); } catch { }
             Console.Write("Transfer od dnia: " + dts.ToShortDateString() + " do dnia: " + dtd.ToShortDateString());
 
-            // Split always returns at least one element, even for an empty setting. Codes that are
+            // Empty entries are dropped, so an empty setting gives no codes. Codes that are
             // not recognised are skipped silently in gen_info.
-            string[] ss = rap_lista.Split(',');
+            string[] ss = rap_lista.Split(',', StringSplitOptions.RemoveEmptyEntries);
             List<string> raps = new List<string>(ss.Length);
             raps.AddRange(ss);
 
