@@ -67,8 +67,7 @@ namespace cv_raport
             data_stop = dt.ToShortDateString();
 
             one_plus = false;
-            // From 22:00 on, the current day counts as finished. The period then ends today, and
-            // one_plus makes the next saved start the following day.
+            // From 22:00 on, the current day counts as finished, so the period then ends today.
             dt = DateTime.Now;
             if (dt.Hour >= 22)
             {
@@ -359,10 +358,10 @@ namespace cv_raport
                     // The value is removed and then added again, rather than overwritten, so the
                     // key is always present exactly once.
                     cfg.AppSettings.Settings.Remove("data_start");
-                    // The next period starts on the stop day itself. After 22:00 it starts on the
-                    // day after the stop day, because the stop day was already reported in full.
+                    // The next period starts on the day after the stop day, because the stop day
+                    // was already reported in full.
                     DateTime dt = dtd.Date;
-                    dt = dt.AddDays((one_plus ? 1 : 0));
+                    dt = dt.AddDays(1);
                     cfg.AppSettings.Settings.Add("data_start", dt.ToShortDateString());                    
                     cfg.Save();
                 }

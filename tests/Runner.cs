@@ -20,10 +20,10 @@ namespace cv_raport.Tests
         public const string Maildir = "/tmp/cv_mail/new";
         public static readonly string ConfigPath = Path.Combine(AppContext.BaseDirectory, "cv_raport.config");
         // The program's own rule: the period ends yesterday, or today from 22:00 on, and the next
-        // data_start is then the day after the stop day.
+        // data_start is the day after the stop day.
         public static readonly bool Late = DateTime.Now.Hour >= 22;
         public static readonly DateTime Stop = DateTime.Today.AddDays(Late ? 0 : -1);
-        public static readonly DateTime NextStart = Stop.AddDays(Late ? 1 : 0);
+        public static readonly DateTime NextStart = Stop.AddDays(1);
 
         public static string Day(DateTime d) => d.ToString("yyyy-MM-dd");
 
