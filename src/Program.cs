@@ -370,7 +370,7 @@ namespace cv_raport
 
         /// <summary>
         /// Returns the concatenated text of all requested reports, or an empty string when the temp
-        /// folder cannot be used. An empty result means nothing is mailed.
+        /// folder or the database cannot be used. An empty result means nothing is mailed.
         /// </summary>
         static string gen_info(List<string> raps)
         {
@@ -403,6 +403,15 @@ namespace cv_raport
             }
 
             cs = "Server = '" + name_host + "'; Port = " + name_port + "; Database = '" + name_baza + "'; Uid = '" + name_user + "'; Pwd = '" + name_pass + "';";
+            MySqlConnection cnn = new MySqlConnection(cs);
+            try { cnn.Open(); }
+            catch { }
+            if (cnn.State != ConnectionState.Open)
+            {
+                Console.WriteLine("Nie mogę połączyć się z bazą: " + name_baza + " - nie mogę więc wygenerować raportów");
+                return "";
+            }
+            cnn.Close();
 
             DateTime dt;
             dt = DateTime.MaxValue;
@@ -466,8 +475,6 @@ namespace cv_raport
             sql += "ORDER BY tf.prac_rej, tf.rodzaj ";
             DataTable dtb = new DataTable();
 
-            // If the connection cannot be opened, the report is still produced, with no rows and
-            // zero totals.
             try { cnn.Open(); }
             catch { }
             if (cnn.State == ConnectionState.Open)

@@ -171,6 +171,14 @@ namespace cv_raport.Tests
             Assert.Equal(cfg["data_start"], ReadConfig()["data_start"]);
 
             cfg["nad_port"] = "2525";
+            cfg["name_pass"] = "zle";
+            WriteConfig(cfg);
+
+            output = Run();
+
+            Assert.Contains("Nie mogę połączyć się z bazą: cv", output);
+            Assert.Equal(cfg["data_start"], ReadConfig()["data_start"]);
+
             cfg["data_start"] = Day(Stop.AddDays(1));
             WriteConfig(cfg);
 
