@@ -545,9 +545,8 @@ namespace cv_raport
                 tx += ms(wartosc.ToString("#0.00") + " " + waluta, 20, "R")+"   "+dokument_k + Environment.NewLine;
 
             }
-            // The last group's subtotal is written only when its gross sum is not zero, because no
-            // later row triggers it.
-            if (szu_pln != 0)
+            // The last group's subtotal is written here, because no later row triggers it.
+            if (buf_prac != -1)
             {
                 tx += "[" + buf_prac.ToString() + "] - " + buf_opis + " RAZEM (PLN): Brutto: " + szu_pln.ToString("#0.00") + "; Netto: " + szu_pln_net.ToString("#0.00");
                 tx += Environment.NewLine + Environment.NewLine;
@@ -650,9 +649,8 @@ namespace cv_raport
                 tx += time_rej.ToString() + " " + ms(forma + " " + (forma == "G" ? numer.ToString("000000") : "KARTA"), 10, "L");
                 tx += ms((kwota_WN-kwota_MA).ToString("0.00") + " " + waluta, 20, "R") + "   " + symbol + "/" + dokument + Environment.NewLine;
             }
-            // The closing subtotal is written when either the cash sum or the card sum is not
-            // zero.
-            if (szu_pln_g != 0 || szu_pln_t != 0)
+            // The closing subtotal of the last group is written here, as in rap_sp.
+            if (buf_prac != -1)
             {
                 tx += "RAZEM (PLN) [" + buf_prac.ToString() + "] - " + buf_opis + " " + Environment.NewLine;
                 tx += "Gotówka: " + szu_pln_g.ToString("#0.00") + Environment.NewLine;
@@ -743,8 +741,8 @@ namespace cv_raport
         }
         
         /// <summary>
-        /// Returns true only when SmtpClient.Send did not throw. The caller uses this result to
-        /// decide whether to advance data_start.
+        /// Returns true only when SmtpClient.Send did not throw, and in MAN mode only when the stock
+        /// file was attached. The caller uses this result to decide whether to advance data_start.
         /// </summary>
         static bool send_mail(string tx)
         {
@@ -846,6 +844,12 @@ namespace cv_raport
                 }
             }
 
+            // In MAN mode the mail only announces the stock file, so it is not sent without it.
+            if (rap_lista == "MAN" && wiadomosc.Attachments.Count == 0)
+            {
+                Console.WriteLine("Brak pliku: " + tema + ".csv - mail nie został wysłany...");
+                return false;
+            }
 
             Console.WriteLine("Wysyłam email");
 
