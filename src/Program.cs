@@ -41,7 +41,6 @@ namespace cv_raport
         static string deal_num = "PL1234";
         static string num_dst = "999999";
 
-        static bool one_plus = false;
         static string tryb = "MANUAL";
  
         static string cs = "";
@@ -66,14 +65,12 @@ namespace cv_raport
             dt = dt.AddDays(-1);
             data_stop = dt.ToShortDateString();
 
-            one_plus = false;
             // From 22:00 on, the current day counts as finished, so the period then ends today.
             dt = DateTime.Now;
             if (dt.Hour >= 22)
             {
                 dt = DateTime.Now.Date;
                 data_stop = dt.ToShortDateString();
-                one_plus = true;
             }
 
             Console.Clear();
