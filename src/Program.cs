@@ -633,8 +633,8 @@ namespace cv_raport
                 // each other.
                 if (forma == "G")
                 {
-                    szu_pln_g += (kwota_pln_WN - kwota_pln_MA); ;
-                    su_pln_g += (kwota_pln_WN - kwota_pln_MA); ;
+                    szu_pln_g += (kwota_pln_WN - kwota_pln_MA);
+                    su_pln_g += (kwota_pln_WN - kwota_pln_MA);
                 }
                 else
                 {
@@ -768,7 +768,7 @@ namespace cv_raport
             }
 
             // By default the SMTP host is the part of the sender address after '@'.
-            string smtp_dom = nadawca.Substring(nadawca.IndexOf('@') + 1, nadawca.Length - nadawca.IndexOf('@') - 1); ;
+            string smtp_dom = nadawca.Substring(nadawca.IndexOf('@') + 1, nadawca.Length - nadawca.IndexOf('@') - 1);
             Int32 smtp_port = 587;
             // The fallback parse goes through Int16, so ports above 32767 keep 587 here.
             try { smtp_port = Convert.ToInt16(nad_port); }
