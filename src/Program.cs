@@ -410,15 +410,13 @@ namespace cv_raport
             }
             cnn.Close();
 
-            DateTime dt;
-            dt = DateTime.MaxValue;
+            DateTime dt = DateTime.MaxValue;
             try { dt = Convert.ToDateTime(data_start); } catch { }
             // The queries compare with strict > and <. Moving the bounds out by one day makes both
             // the start and stop days inclusive. Example: a start of the 3rd and a stop of the 9th
             // query data>2nd and data<10th.
             dt = dt.AddDays(-1);
-            DateTime dt1;
-            dt1 = DateTime.MaxValue;
+            DateTime dt1 = DateTime.MaxValue;
             try { dt1 = Convert.ToDateTime(data_stop); } catch { }
             dt1 = dt1.AddDays(1);
             
