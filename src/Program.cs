@@ -410,15 +410,15 @@ namespace cv_raport
             }
             cnn.Close();
 
-            DateTime dt = DateTime.MaxValue;
-            try { dt = Convert.ToDateTime(data_start); } catch { }
+            DateTime dod = DateTime.MaxValue;
+            try { dod = Convert.ToDateTime(data_start); } catch { }
             // The queries compare with strict > and <. Moving the bounds out by one day makes both
             // the start and stop days inclusive. Example: a start of the 3rd and a stop of the 9th
             // query data>2nd and data<10th.
-            dt = dt.AddDays(-1);
-            DateTime dt1 = DateTime.MaxValue;
-            try { dt1 = Convert.ToDateTime(data_stop); } catch { }
-            dt1 = dt1.AddDays(1);
+            dod = dod.AddDays(-1);
+            DateTime ddo = DateTime.MaxValue;
+            try { ddo = Convert.ToDateTime(data_stop); } catch { }
+            ddo = ddo.AddDays(1);
             
             for (int ii = 0; ii < raps.Count; ii++)
             {
@@ -428,18 +428,18 @@ namespace cv_raport
                 switch (raps[ii])
                 {
                     case "SPMGZS":
-                        tx += rap_sp("MGZ", dt, dt1, "SHORT") + Environment.NewLine;
+                        tx += rap_sp("MGZ", dod, ddo, "SHORT") + Environment.NewLine;
                         break;
                     case "SPMGZ":
                     case "SPMGZL":
-                        tx += rap_sp("MGZ", dt, dt1, "LONG") + Environment.NewLine;
+                        tx += rap_sp("MGZ", dod, ddo, "LONG") + Environment.NewLine;
                         break;
                     case "RKS":
-                        tx += rap_kas(dt, dt1, "SHORT") + Environment.NewLine;
+                        tx += rap_kas(dod, ddo, "SHORT") + Environment.NewLine;
                         break;
                     case "RK":
                     case "RKL":
-                        tx += rap_kas(dt, dt1, "LONG") + Environment.NewLine;
+                        tx += rap_kas(dod, ddo, "LONG") + Environment.NewLine;
                         break;
                     case "MAN":
                         tx += rap_man() + Environment.NewLine;
