@@ -44,7 +44,6 @@ namespace cv_raport
         static string tryb = "MANUAL";
  
         static string cs = "";
-        static string[] raps;
 
         static void Main(string[] args)
         {
